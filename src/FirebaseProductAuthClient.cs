@@ -17,8 +17,8 @@ namespace ItemManiaAutoRelist
         private const string ClaimMainSessionUrl = "https://license-functions.example/claimMainClientSession";
         private const string RenewMainSessionUrl = "https://license-functions.example/renewMainClientSession";
         private const string RefreshMainAuthorizationUrl = "https://license-functions.example/refreshMainClientAuthorization";
-        private const string FirebaseApiKey = "YOUR_FIREBASE_WEB_API_KEY";
-        private const string FirebaseProjectId = "your-firebase-project-id";
+        private const string FirebaseApiKey = ProductAuthSettings.FirebaseWebApiKey;
+        private const string FirebaseProjectId = ProductAuthSettings.FirebaseProjectId;
 
         private static readonly JavaScriptSerializer Serializer =
             new JavaScriptSerializer { MaxJsonLength = 1024 * 1024 };

@@ -134,7 +134,7 @@ namespace ItemManiaAutoRelist
                 ".json?",
                 "auth=",
                 Uri.EscapeDataString(session.IdToken));
-            HttpWebRequest request = WebRequest.CreateHttp(url);
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = "GET";
             request.Accept = "text/event-stream";
             request.UserAgent = "TorbeRioAutoRelist/" + ProductBuildInfo.VersionText;

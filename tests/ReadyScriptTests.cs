@@ -34,6 +34,7 @@ namespace ItemManiaAutoRelist.Tests
                 process.BeginErrorReadLine();
                 string dom = process.StandardOutput.ReadToEnd();
                 Assert.True(process.WaitForExit(60000));
+                Directory.Delete(root, true);
                 Match match = Regex.Match(dom, "data-clicks=\"(\\d+)\"[^>]*data-ready=\"([^\"]*)\"");
                 Assert.True(match.Success, dom);
                 return match.Groups[2].Value + " clicks=" + match.Groups[1].Value;

@@ -2320,20 +2320,19 @@ namespace ItemManiaAutoRelist
             byte[] payload = null;
             try
             {
-                if (body != null)
-                {
-                    payload = Encoding.UTF8.GetBytes(body);
-                    request.ContentLength = payload.Length;
-                    using (Stream requestStream = await request.GetRequestStreamAsync().ConfigureAwait(false))
-                    {
-                        await requestStream.WriteAsync(payload, 0, payload.Length, token).ConfigureAwait(false);
-                    }
-                }
-
                 using (CancellationTokenRegistration registration = token.Register(request.Abort))
                 {
                     try
                     {
+                        if (body != null)
+                        {
+                            payload = Encoding.UTF8.GetBytes(body);
+                            request.ContentLength = payload.Length;
+                            using (Stream requestStream = await request.GetRequestStreamAsync().ConfigureAwait(false))
+                            {
+                                await requestStream.WriteAsync(payload, 0, payload.Length, token).ConfigureAwait(false);
+                            }
+                        }
                         response = (HttpWebResponse)await request.GetResponseAsync().ConfigureAwait(false);
                         using (response)
                         {

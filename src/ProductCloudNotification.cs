@@ -312,15 +312,18 @@ namespace ItemManiaAutoRelist
                 AccountIndex = accountIndex,
                 TradeId = normalizedTradeId
             });
-            while (_pendingCompletions.Count > MaximumPendingPurchaseEvents)
+            lock (_pendingCompletions)
             {
-                ProductCloudTradeCompletion removed;
-                // Trimmed completions also release their key, so the key set keeps matching the
-                // queue contents.
-                if (_pendingCompletions.TryDequeue(out removed))
+                while (_pendingCompletions.Count > MaximumPendingPurchaseEvents)
                 {
-                    byte existing;
-                    _pendingCompletionKeys.TryRemove(removed.AccountIndex.ToString(CultureInfo.InvariantCulture) + ":" + removed.TradeId, out existing);
+                    ProductCloudTradeCompletion removed;
+                    // Trimmed completions also release their key, so the key set keeps matching the
+                    // queue contents.
+                    if (_pendingCompletions.TryDequeue(out removed))
+                    {
+                        byte existing;
+                        _pendingCompletionKeys.TryRemove(removed.AccountIndex.ToString(CultureInfo.InvariantCulture) + ":" + removed.TradeId, out existing);
+                    }
                 }
             }
         }
@@ -562,13 +565,17 @@ namespace ItemManiaAutoRelist
         }
 
         /// <summary>
-        /// Called only for the completion just peeked at the head. It dequeues the head and removes
-        /// that completion's key, so the same trade may be recorded again.
+        /// Called only for the completion just peeked at the head. It dequeues the head, unless a
+        /// trim in RecordTradeCompletion already removed it, and removes that completion's key, so
+        /// the same trade may be recorded again.
         /// </summary>
         private void RemoveCompletion(ProductCloudTradeCompletion completion)
         {
             ProductCloudTradeCompletion sent;
-            _pendingCompletions.TryDequeue(out sent);
+            lock (_pendingCompletions)
+            {
+                if (_pendingCompletions.TryPeek(out sent) && ReferenceEquals(sent, completion)) _pendingCompletions.TryDequeue(out sent);
+            }
             byte existing;
             _pendingCompletionKeys.TryRemove(completion.AccountIndex.ToString(CultureInfo.InvariantCulture) + ":" + completion.TradeId, out existing);
         }

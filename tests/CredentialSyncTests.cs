@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -85,6 +87,12 @@ namespace ItemManiaAutoRelist.Tests
             await Assert.ThrowsAsync<InvalidOperationException>(() => _client.SaveAsync(session, 30, "id", "pw", CancellationToken.None));
             await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => _client.DeleteAsync(session, -1, CancellationToken.None));
             Assert.Empty(await _client.LoadAllAsync(session, CancellationToken.None));
+
+            TcpListener closed = new TcpListener(IPAddress.Loopback, 0);
+            closed.Start();
+            int port = ((IPEndPoint)closed.LocalEndpoint).Port;
+            closed.Stop();
+            await Assert.ThrowsAsync<ProductAuthException>(() => FirebaseProductAuthClient.SendAsync("http://127.0.0.1:" + port + "/", "POST", "application/json", "{}", null, CancellationToken.None));
         }
 
         private static void WriteLegacyFile(int accountIndex, string userId, string password)

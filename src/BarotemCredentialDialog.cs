@@ -41,7 +41,7 @@ namespace ItemManiaAutoRelist
             // monitoring takes priority over monitoringEnabled: when monitoring is true the banner
             // shows the running state in green; when only monitoringEnabled is true it shows the
             // waiting state in amber; when both are false it shows the stopped state in grey.
-            Label beginner = new Label
+            Label stateBanner = new Label
             {
                 Text = monitoring
                     ? "●  정상 작동 중\r\n    로그인 완료 · 실시간 채팅 알림을 감지하고 있습니다."
@@ -54,7 +54,7 @@ namespace ItemManiaAutoRelist
                 ForeColor = monitoring ? Color.FromArgb(92, 220, 161) : monitoringEnabled ? Color.FromArgb(245, 181, 90) : Color.FromArgb(183, 198, 220),
                 Font = new Font("Malgun Gothic", 9f, FontStyle.Bold)
             };
-            Controls.Add(beginner);
+            Controls.Add(stateBanner);
 
             Label idLabel = new Label { Text = "바로템 아이디", Location = new Point(30, 90), Size = new Size(130, 25), Font = new Font("Malgun Gothic", 9.5f, FontStyle.Bold) };
             _idBox = new TextBox { Location = new Point(30, 118), Size = new Size(500, 31), Text = existing == null ? "" : existing.UserId };

@@ -228,12 +228,12 @@ namespace ItemManiaAutoRelist
             {
                 Uri normalizedUri;
                 string finalArtifactExtension;
-                string ignoredError;
+                string ignoredSha256;
                 return ProductUpdatePackageSecurity.TryNormalizeDownloadUri(
                            DownloadUrl,
                            out normalizedUri,
                            out finalArtifactExtension) &&
-                       ProductUpdatePackageSecurity.TryNormalizeSha256(Sha256, out ignoredError) &&
+                       ProductUpdatePackageSecurity.TryNormalizeSha256(Sha256, out ignoredSha256) &&
                        ProductUpdatePackageSecurity.IsAllowedPackageSize(SizeBytes);
             }
         }

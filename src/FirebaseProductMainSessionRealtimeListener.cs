@@ -150,9 +150,7 @@ namespace ItemManiaAutoRelist
             {
                 try
                 {
-                    WebResponse response = await request.GetResponseAsync().ConfigureAwait(false);
-
-                    using (HttpWebResponse httpResponse = (HttpWebResponse)response)
+                    using (HttpWebResponse httpResponse = (HttpWebResponse)await request.GetResponseAsync().ConfigureAwait(false))
                     {
                         if (httpResponse.StatusCode != HttpStatusCode.OK)
                         {
@@ -237,8 +235,7 @@ namespace ItemManiaAutoRelist
         /// </summary>
         private ProductMainSessionRealtimeSignal ParseSignal(string json)
         {
-            object typedEnvelope = _serializer.Deserialize<Dictionary<string, object>>(json ?? "{}");
-            var envelope = typedEnvelope as Dictionary<string, object>;
+            var envelope = _serializer.Deserialize<Dictionary<string, object>>(json ?? "{}");
             object data;
             if (envelope == null || !envelope.TryGetValue("data", out data))
             {

@@ -2113,9 +2113,9 @@ namespace ItemManiaAutoRelist
             return "https://firestore.googleapis.com/v1/projects/" +
                 Uri.EscapeDataString(FirebaseProjectId) +
                 "/databases/(default)/documents/" +
-                Uri.EscapeDataString("app_config") +
+                Uri.EscapeDataString(ProductAuthSettings.ApplicationConfigurationCollectionName) +
                 "/" +
-                Uri.EscapeDataString("desktop_release");
+                Uri.EscapeDataString(ProductAuthSettings.DesktopReleaseDocumentName);
         }
 
         private static string BuildFirestoreCommitUrl()

@@ -39,11 +39,11 @@ namespace ItemManiaAutoRelist
             string identifier,
             string password,
             CancellationToken token,
-            string marketplace = "itemmania")
+            string marketplace = ProductMarketplaceKind.ItemMania)
         {
             EnsureSession(session);
             string normalizedMarketplace = ProductMarketplaceKind.Normalize(marketplace);
-            if (normalizedMarketplace == "barotem")
+            if (normalizedMarketplace == ProductMarketplaceKind.Barotem)
                 await EnsureMarketplaceAwareServerAsync(session, normalizedMarketplace, token).ConfigureAwait(false);
             // The identifier is trimmed and must then be 1 to 32 characters; the password is kept
             // as typed and must be 1 to 128 characters, the same limits LoadAllAsync applies to
@@ -67,11 +67,11 @@ namespace ItemManiaAutoRelist
             ProductAuthSession session,
             int accountIndex,
             CancellationToken token,
-            string marketplace = "itemmania")
+            string marketplace = ProductMarketplaceKind.ItemMania)
         {
             EnsureSession(session);
             string normalizedMarketplace = ProductMarketplaceKind.Normalize(marketplace);
-            if (normalizedMarketplace == "barotem")
+            if (normalizedMarketplace == ProductMarketplaceKind.Barotem)
                 await EnsureMarketplaceAwareServerAsync(session, normalizedMarketplace, token).ConfigureAwait(false);
             // An index rejected by RegularAccountIndexPolicy throws ArgumentOutOfRangeException,
             // but only after the "barotem" probe has already run.
@@ -84,7 +84,7 @@ namespace ItemManiaAutoRelist
         /// Reads all entries for one marketplace; rows that cannot be used are skipped rather than
         /// failing the whole call.
         /// </summary>
-        internal async Task<Dictionary<int, AccountCredential>> LoadAllAsync(ProductAuthSession session, CancellationToken token, string marketplace = "itemmania")
+        internal async Task<Dictionary<int, AccountCredential>> LoadAllAsync(ProductAuthSession session, CancellationToken token, string marketplace = ProductMarketplaceKind.ItemMania)
         {
             EnsureSession(session);
             string normalizedMarketplace = ProductMarketplaceKind.Normalize(marketplace);
@@ -100,7 +100,7 @@ namespace ItemManiaAutoRelist
             string responseMarketplace = Convert.ToString(payload.TryGetValue("marketplace", out listedMarketplace) ? listedMarketplace : "")?.Trim() ?? "";
             // For "barotem" the reply must name the same marketplace, ignoring case; for any other
             // marketplace a missing or different echo is accepted.
-            if (normalizedMarketplace == "barotem" && !string.Equals(responseMarketplace, normalizedMarketplace, StringComparison.OrdinalIgnoreCase))
+            if (normalizedMarketplace == ProductMarketplaceKind.Barotem && !string.Equals(responseMarketplace, normalizedMarketplace, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException("현재 서버가 바로템 로그인 정보 분리를 아직 지원하지 않습니다. 서버 테스트와 배포를 먼저 완료해 주세요.");
             Dictionary<int, AccountCredential> values = new Dictionary<int, AccountCredential>();
             object rawCredentials;

@@ -39,8 +39,8 @@ namespace ItemManiaAutoRelist
 
             Button itemManiaButton = CreateButton("아이템매니아" + (itemManiaConfigured ? "  ·  저장됨" : ""), new Point(28, 82));
             Button barotemButton = CreateButton("바로템 채팅 알림" + (barotemConfigured ? "  ·  저장됨" : ""), new Point(248, 82));
-            itemManiaButton.Click += delegate { Marketplace = "itemmania"; DialogResult = DialogResult.OK; Close(); };
-            barotemButton.Click += delegate { Marketplace = "barotem"; DialogResult = DialogResult.OK; Close(); };
+            itemManiaButton.Click += delegate { Marketplace = ProductMarketplaceKind.ItemMania; DialogResult = DialogResult.OK; Close(); };
+            barotemButton.Click += delegate { Marketplace = ProductMarketplaceKind.Barotem; DialogResult = DialogResult.OK; Close(); };
             Controls.Add(itemManiaButton); Controls.Add(barotemButton);
 
             // Setting DialogResult on the button closes the dialog without a click handler; making

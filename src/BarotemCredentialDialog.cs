@@ -5,7 +5,6 @@
  * fields were not checked, and Cancel means nothing should change. The password box is prefilled
  * from existing, so the caller should call ClearSensitiveText once it has read Password.
  */
-using System;
 using System.Drawing;
 using System.Windows.Forms;
 

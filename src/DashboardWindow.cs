@@ -4,12 +4,6 @@
  * (System, Information, Cancel, Waiting, NewLicense, None) is the value an unset field of that
  * type holds.
  */
-using System.Drawing.Drawing2D;
-using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-
 namespace ItemManiaAutoRelist
 {
     internal enum ApplicationThemeMode

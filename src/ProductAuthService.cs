@@ -8,11 +8,9 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Web.Script.Serialization;
 
 namespace ItemManiaAutoRelist
 {

@@ -5,7 +5,6 @@
  * is deleted. Otherwise a legacy login is uploaded, saved to the store and its file deleted, and
  * the method returns how many were uploaded.
  */
-using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
